@@ -99,7 +99,7 @@ internal static class SolbeLioTrial
 
     private static bool ActivatePaidLicense()
     {
-        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolbeLioPaidActivation.exe");
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolbeLioActivation.exe");
         if (!File.Exists(path))
             throw new FileNotFoundException("License activation component missing.", path);
 

@@ -23,6 +23,7 @@ internal static class SolbeLioActivation
     static string CachePath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SolbeLioPro", "license.dat"); } }
 
     static string Language = "pt";
+    static string Url = ApiUrl;
 
     [STAThread]
     static int Main(string[] args)
@@ -108,7 +109,8 @@ internal static class SolbeLioActivation
 
     static string DeviceId()
     {
-        string root = Path.GetPathRoot(Environment.SystemDirectory);
+        // Mono on Linux has no system directory; its volume is the root "/".
+        string root = Environment.SystemDirectory == "" ? "/" : Path.GetPathRoot(Environment.SystemDirectory);
         uint serial, maxName, flags;
         if (!GetVolumeInformation(root, null, 0, out serial, out maxName, out flags, null, 0)) throw new InvalidOperationException("Could not identify this computer.");
         // Hashes a fixed prefix plus the volume serial as eight uppercase hex digits. The result
@@ -125,7 +127,7 @@ internal static class SolbeLioActivation
             using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient())
             using (System.Net.Http.FormUrlEncodedContent content = new System.Net.Http.FormUrlEncodedContent(fields)) {
                 client.Timeout = TimeSpan.FromSeconds(20);
-                using (System.Net.Http.HttpResponseMessage response = client.PostAsync(ApiUrl, content).GetAwaiter().GetResult()) {
+                using (System.Net.Http.HttpResponseMessage response = client.PostAsync(Url, content).GetAwaiter().GetResult()) {
                     // A non-success status or a 20 s timeout is reported with the network message.
                     // Malformed JSON propagates unchanged.
                     response.EnsureSuccessStatusCode();
@@ -177,6 +179,8 @@ internal static class SolbeLioActivation
         string owner = ReadIni(iniPath, "KeyAuth", "OwnerId");
         string ver = ReadIni(iniPath, "KeyAuth", "Version");
         if (app == "" || owner == "" || ver == "") throw new InvalidOperationException(T("config"));
+        // An empty Url keeps the built-in KeyAuth address.
+        string url = ReadIni(iniPath, "KeyAuth", "Url"); if (url != "") Url = url;
 
         // LoadCache accepts a saved key only when its stored hwid matches this computer, so the id
         // must be computed first.
