@@ -1,6 +1,5 @@
 /* Stand-in for kernel32.dll's GetVolumeInformationW on Linux under Mono (see the README).
    It gives the serial of the volume that holds root from statvfs's f_fsid. */
-#include <string.h>
 #include <sys/statvfs.h>
 
 typedef unsigned short wchar16;
