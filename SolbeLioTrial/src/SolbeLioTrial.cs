@@ -126,8 +126,7 @@ internal static class SolbeLioTrial
             path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "language.ini");
         if (File.Exists(path))
         {
-            string[] lines = File.ReadAllLines(path);
-            foreach (string line in lines)
+            foreach (string line in File.ReadAllLines(path))
             {
                 // If several lines match, the last one wins.
                 if (line.TrimStart().StartsWith("Language=", StringComparison.OrdinalIgnoreCase))
