@@ -62,12 +62,12 @@ internal static class SolbeLioActivation
 
     static void LoadLanguage()
     {
-        string p = Path.Combine(Path.GetDirectoryName(CachePath), "settings.ini");
-        string l = ReadIni(p, "General", "Language");
-        if (l == "") l = ReadIni(Path.Combine(AppDir, "language.ini"), "General", "Language");
+        string path = Path.Combine(Path.GetDirectoryName(CachePath), "settings.ini");
+        string lang = ReadIni(path, "General", "Language");
+        if (lang == "") lang = ReadIni(Path.Combine(AppDir, "language.ini"), "General", "Language");
         // settings.ini beside the cache takes precedence over language.ini. Any value other than
         // es, en or ru keeps Portuguese.
-        if (l == "es" || l == "en" || l == "ru") Language = l;
+        if (lang == "es" || lang == "en" || lang == "ru") Language = lang;
     }
 
     static string T(string key)
